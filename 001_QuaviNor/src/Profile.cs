@@ -1,0 +1,655 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+
+using Microsoft.Win32;
+using System.Reflection;
+using System.Collections;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
+
+using QuaviNor.Data;
+
+namespace QuaviNor
+{
+    public class Profile
+    {
+        private Database database;
+        private bool useDatabase;
+        private string profilename;
+
+        public Hashtable profile = new Hashtable();
+
+        // 呼び出し側から指定される
+        string ProductName;
+
+        // デフォルトプロファイルのパス
+        // Program Files\???\???.exe
+        private string MyAppDataPath;
+        private string dbName;
+        private byte[] b1;
+        private byte[] b2;
+        private byte[] b3;
+
+        public Profile(string s1, int i1, int i2)
+        {
+            ProductName = s1;
+
+            string appDataPath
+                = System.Environment.GetFolderPath(
+                    Environment.SpecialFolder.ApplicationData);
+
+            DirectoryInfo disp = null;
+            String[] lstDBName = null;
+            Boolean blnFlag = false;
+            String strSQL = null;
+
+            switch(i1)
+            {
+                default:
+                    break;
+                case 0:
+                    // プロファイル保存先フォルダパス生成
+                    string assemblyLocation = Assembly.GetExecutingAssembly().Location;
+                    MyAppDataPath = System.IO.Path.GetDirectoryName(assemblyLocation);
+
+                    // プロファイルファイル名生成
+                    dbName = System.IO.Path.Combine(MyAppDataPath, ProductName);
+                    break;
+                case 1:
+                    // プロファイル保存先フォルダパス生成
+                    MyAppDataPath = System.IO.Path.Combine(appDataPath, ProductName);
+                    disp = new DirectoryInfo(MyAppDataPath);
+
+                    // 保存先フォルダ存在確認
+                    if (!disp.Exists)
+                    {
+                        // 保存先フォルダが無い場合は新規作成
+                        disp.Create();
+                        disp.Refresh();
+                    }
+
+                    // プロファイルファイル名生成
+                    dbName = System.IO.Path.Combine(MyAppDataPath, ProductName);
+                    dbName = String.Format("{0}.bin", dbName);
+                    break;
+                case 2:
+                    this.useDatabase = true;
+
+                    // プロファイル保存先フォルダパス生成
+                    MyAppDataPath = System.IO.Path.Combine(appDataPath, "QuaviNor");
+                    disp = new DirectoryInfo(MyAppDataPath);
+
+                    // 保存先フォルダ存在確認
+                    if (!disp.Exists)
+                    {
+                        // 保存先フォルダが無い場合は新規作成
+                        disp.Create();
+                        disp.Refresh();
+                    }
+
+                    this.database = new Database();
+
+                    dbName = String.Format("{0}.QUAVINOR", ProductName);
+                    dbName = System.IO.Path.Combine(MyAppDataPath, dbName);
+                    if (!File.Exists(dbName)) {
+                        this.database.CreateDB(dbName);
+                    }
+
+                    this.database.UseDB(dbName);
+
+                    lstDBName = this.database.ListTable();
+                    blnFlag = false;
+                    foreach (String workLoop in lstDBName) {
+                        if (workLoop.Equals("PROFILES")) {
+                            blnFlag = true;
+                            break;
+                        }
+                    }
+                    if (!blnFlag) {
+                        strSQL = @"CREATE TABLE [PROFILES]("
+                               + @"[folder] TEXT NULL,"
+                               + @"[name] TEXT NULL,"
+                               + @"[ext] TEXT NULL,"
+                               + @"[memo] MEMO NULL,"
+                               + @"[image] OLEOBJECT NOT NULL,"
+                               + @"[size] INTEGER NOT NULL,"
+                               + @"[prev] GUID NOT NULL,"
+                               + @"[guid] GUID NOT NULL,"
+                               + @"[next] GUID NOT NULL,"
+                               + @"[datetime] DATETIME NOT NULL)";
+
+                        this.database.ExecuteNonQuery(strSQL);
+                    }
+
+                    this.database.UseTable("PROFILES");
+
+                    profilename = string.Format(@"profile{0}", i2);
+                    break;
+                case 3:
+                    this.useDatabase = true;
+
+                    // プロファイル保存先フォルダパス生成
+                    appDataPath = System.Environment.GetFolderPath(
+                        Environment.SpecialFolder.CommonApplicationData);
+                    MyAppDataPath = System.IO.Path.Combine(appDataPath, "QuaviNor");
+                    disp = new DirectoryInfo(MyAppDataPath);
+
+                    // 保存先フォルダ存在確認
+                    if (!disp.Exists)
+                    {
+                        // 保存先フォルダが無い場合は新規作成
+                        disp.Create();
+                        disp.Refresh();
+                    }
+
+                    this.database = new Database();
+
+                    dbName = String.Format("{0}.QUAVINOR", ProductName);
+                    dbName = System.IO.Path.Combine(MyAppDataPath, dbName);
+                    if (!File.Exists(dbName)) {
+                        this.database.CreateDB(dbName);
+                    }
+                    this.database.UseDB(dbName);
+
+                    lstDBName = this.database.ListTable();
+                    blnFlag = false;
+                    foreach (String workLoop in lstDBName) {
+                        if (workLoop.Equals("PROFILES"))
+                        {
+                            blnFlag = true;
+                            break;
+                        }
+                    }
+                    if (!blnFlag) {
+                        strSQL = @"CREATE TABLE [PROFILES]("
+                               + @"[folder] TEXT NULL,"
+                               + @"[name] TEXT NULL,"
+                               + @"[ext] TEXT NULL,"
+                               + @"[memo] MEMO NULL,"
+                               + @"[image] OLEOBJECT NOT NULL,"
+                               + @"[size] INTEGER NOT NULL,"
+                               + @"[prev] GUID NOT NULL,"
+                               + @"[guid] GUID NOT NULL,"
+                               + @"[next] GUID NOT NULL,"
+                               + @"[datetime] DATETIME NOT NULL)";
+
+                        this.database.ExecuteNonQuery(strSQL);
+                    }
+
+                    this.database.UseTable("PROFILES");
+                        
+                    profilename
+                        = String.Format(@"profile{0}{1}{2}",
+                                    System.Environment.UserName,
+                                    System.Environment.MachineName,
+                                    i2);
+                    break;
+            }
+        }
+            
+        public void RestoreProfile()
+        {
+            if(useDatabase)
+            {
+                MemoryStream inputStream = null;
+                byte[] buffer;
+
+                buffer = database.GetProfile(this.profilename);
+
+                // テーブルに該当プロファイルがなかったら
+                if(null == buffer)
+                {
+                    return;
+                }
+
+                inputStream = new MemoryStream(buffer);
+
+                int tempLenB1;
+                int tempLenB2;
+                
+                try
+                {
+                    tempLenB1 = inputStream.ReadByte();
+                    b1 = new byte[tempLenB1];
+
+                    tempLenB2 = inputStream.ReadByte();
+                    b2 = new byte[tempLenB2];
+                }
+                catch {}
+
+                try
+                {
+                    inputStream.Read(b1, 0, b1.Length);
+                    inputStream.Read(b2, 0, b2.Length);
+                }
+                catch {}
+
+                long begin = inputStream.Position;
+                long ifLength = inputStream.Length - begin;
+                byte[] Binary = new byte[ifLength];
+
+                if(
+                    (b1==null)||(b2==null)||(Binary==null)
+                    ||(b1.Length==0)||(b2.Length==0)||(Binary.Length==0)
+                  )
+                {
+                    // if len have 0 then memory leak ocurror so
+                    if(null!=inputStream)
+                    {
+                        inputStream.Close();
+                    }
+                    profile = new Hashtable();
+                    return;
+                }
+
+                DESCryptoServiceProvider DES
+                    = new DESCryptoServiceProvider();
+
+                CryptoStream Decoder = null;
+
+                ICryptoTransform decrypto;
+                
+                try
+                {
+                    decrypto = DES.CreateDecryptor(b1, b2);
+
+                    Decoder = new CryptoStream(
+                                        inputStream, decrypto,
+                                        CryptoStreamMode.Read);
+
+                    Decoder.Read(Binary, 0, Binary.Length);
+                }
+                catch {}
+                finally
+                {
+                    if(null != Decoder)
+                    {
+                        Decoder.Close();
+                    }
+                }
+
+                MemoryStream profileStream = null;
+                IFormatter formatter;
+
+                try
+                {
+                    profileStream = new MemoryStream(Binary);
+
+                    formatter = new BinaryFormatter();
+
+                    profile = (Hashtable)formatter.Deserialize(profileStream);
+                }
+                catch {}
+                finally
+                {
+                    if(null != profileStream)
+                    {
+                        profileStream.Close();
+                    }
+                }
+
+                string keyName = "UserName";
+                string userName = Environment.UserName;
+                string defaultValue = String.Empty;
+                try
+                {
+                    defaultValue = GetProfileString(keyName);
+                }
+                catch {}
+                
+                if(userName != defaultValue)
+                {
+                    profile = new Hashtable();
+                    return;
+                }
+            }
+            else
+            {
+                if(!File.Exists(dbName))
+                {
+                    return;
+                }
+
+                FileStream inputStream
+                    = new FileStream(
+                            dbName, FileMode.Open,
+                            FileAccess.Read, FileShare.Read);
+
+                int tempLenB1;
+                int tempLenB2;
+
+                try {
+                    tempLenB1 = inputStream.ReadByte();
+                    b1= new byte[tempLenB1];
+                    tempLenB2 = inputStream.ReadByte();
+                    b2 = new byte[tempLenB2];
+                } catch {}
+
+                try {
+                    inputStream.Read(b1, 0, b1.Length);
+                    inputStream.Read(b2, 0, b2.Length);
+                } catch {}
+
+                long begin = inputStream.Position;
+                long ifLength = inputStream.Length - begin;
+                byte[] Binary = new byte[ifLength];
+
+                if(
+                    (b1==null)||(b2==null)||(Binary==null)
+                    ||(b1.Length==0)||(b2.Length==0)||(Binary.Length==0)
+                  )
+                {
+                    if(null!=inputStream)
+                    {
+                        inputStream.Close();
+                    }
+                    profile = new Hashtable();
+                    return;
+                }
+
+                DESCryptoServiceProvider DES
+                    = new DESCryptoServiceProvider();
+
+                CryptoStream Decoder = null;
+                ICryptoTransform decrypto;
+                
+                try
+                {
+                    decrypto = DES.CreateDecryptor(b1, b2);
+
+                    Decoder = new CryptoStream(
+                                    inputStream, decrypto,
+                                    CryptoStreamMode.Read);
+
+                    Decoder.Read(Binary, 0, Binary.Length);
+                }
+                catch {}
+                finally
+                {
+                    if(null != Decoder)
+                    {
+                        Decoder.Close();
+                    }
+                }
+
+                MemoryStream profileStream = null;
+                IFormatter formatter;
+
+                try
+                {
+                    profileStream = new MemoryStream(Binary);
+
+                    formatter = new BinaryFormatter();
+
+                    profile = (Hashtable)formatter.Deserialize(profileStream);
+                }
+                catch {}
+                finally
+                {
+                    if(null != profileStream)
+                    {
+                        profileStream.Close();
+                    }
+                }
+
+                string keyName = "UserName";
+                string userName = Environment.UserName;
+                string defaultValue = String.Empty;
+                try
+                {
+                    defaultValue = GetProfileString(keyName);
+                }
+                catch {}
+                
+                if(userName != defaultValue)
+                {
+                    profile = new Hashtable();
+                    return;
+                }
+            }
+        }
+            
+        public void StoreProfile()
+        {
+            // フォルダ単位でユーザ名が違う場合は
+            // 取得出来なかったものとして初期化して保存
+            string keyName = "UserName";
+            string userName = Environment.UserName;
+
+            WriteProfileString(keyName, userName);
+
+            IFormatter formatter;
+                
+            formatter = new BinaryFormatter();
+
+            MemoryStream afterBuf = new MemoryStream();
+            formatter.Serialize(afterBuf, profile);
+            
+            byte[] Binary = afterBuf.GetBuffer();
+            
+            afterBuf.Close();
+            
+            // 暗号化
+            DESCryptoServiceProvider DES
+                = new DESCryptoServiceProvider();
+
+            ICryptoTransform encrypto = null;
+            try {
+                encrypto = DES.CreateEncryptor(b1, b2);
+            } catch {
+                b1 = DES.Key;
+                b2 = DES.IV;
+                encrypto = DES.CreateEncryptor(b1, b2);
+            }
+
+            string tempName = dbName + String.Format("_temp");
+            
+            Stream outputStream
+                = new FileStream(
+                        tempName, FileMode.Create,
+                        FileAccess.Write, FileShare.None);
+
+            outputStream.WriteByte((byte)b1.Length);
+            outputStream.WriteByte((byte)b2.Length);
+
+            outputStream.Write(b1, 0,  b1.Length);
+            outputStream.Write(b2, 0,  b2.Length);
+
+            CryptoStream outputCryptoStream
+                = new CryptoStream(
+                        outputStream, encrypto,
+                        CryptoStreamMode.Write);
+
+            outputCryptoStream.Write(Binary, 0, Binary.Length);
+            
+            outputCryptoStream.Close();
+
+            outputStream
+                = new FileStream(
+                        tempName, FileMode.Open,
+                        FileAccess.Read, FileShare.None);
+
+            byte[] saveBinary;
+            saveBinary = new byte[outputStream.Length];
+
+            outputStream.Read(saveBinary, 0, saveBinary.Length);
+
+            outputStream.Close();
+            
+            System.IO.File.Delete(tempName);
+
+            if(this.useDatabase)
+            {
+                string s1 = string.Empty;
+                string s2 = this.profilename;
+                string s3 = string.Empty;
+                string s4 = string.Empty;
+
+                Guid g1 = Guid.Empty;
+                Guid g2 = Guid.Empty;
+                Guid g3 = Guid.Empty;
+
+                g1 = Guid.Empty;
+                g2 = Guid.NewGuid();
+                g3 = Guid.Empty;
+
+                this.database.deleteRecord(s2);
+                this.database.insertRecord(s1, s2, s3, s4, saveBinary, saveBinary.Length, g1, g2, g3);
+            }
+            else
+            {
+                Stream fs
+                    = new FileStream(
+                            dbName, FileMode.Create,
+                            FileAccess.Write, FileShare.None);
+
+                fs.Write(saveBinary, 0, saveBinary.Length);
+                fs.Close();
+            }
+        }
+
+        public bool GetProfileBool(string s1)
+        {
+            bool ret = false;
+            int i = GetProfileInt(s1);
+            if(1 == i)
+            {
+                ret = true;
+            }
+            return ret;
+        }
+
+        public bool GetProfileBool(string s1, bool b)
+        {
+            bool ret = false;
+            int iMirror = 0;
+            if(true == b)
+            {
+                iMirror = 1;
+            }
+            int i = GetProfileInt(s1, iMirror);
+            if(1 == i)
+            {
+                ret = true;
+            }
+            return ret;
+        }
+
+        public void WriteProfileBool(string s1, bool b)
+        {
+            int iMirror = 0;
+            if(true == b)
+            {
+                iMirror = 1;
+            }
+            WriteProfileInt(s1, iMirror);
+        }
+        
+        /**
+         ** Integer
+         */
+        public int GetProfileInt(string s1)
+        {
+            if(profile.ContainsKey(s1))
+            {
+                return int.Parse(profile[s1].ToString());
+            }
+            return 0;
+        }
+        
+        public int GetProfileInt(string s1, int i)
+        {
+            if(profile.ContainsKey(s1))
+            {
+                return int.Parse(profile[s1].ToString());
+            }
+            profile.Add(s1, i.ToString());
+            return i;
+        }
+
+        public void WriteProfileInt(string s1, int i)
+        {
+            if(profile.ContainsKey(s1))
+            {
+                profile.Remove(s1);
+                profile.Add(s1, i.ToString());
+            }
+            else
+            {
+                profile.Add(s1, i.ToString());
+            }
+        }
+        
+        /**
+         ** String
+         */
+        public string GetProfileString(string s1)
+        {
+            if(profile.ContainsKey(s1))
+            {
+                return profile[s1].ToString();
+            }
+            return "";
+        }
+        
+        public string GetProfileString(string s1, string s2)
+        {
+            if(profile.ContainsKey(s1))
+            {
+                return profile[s1].ToString();
+            }
+            profile.Add(s1, s2);
+            return s2;
+        }
+        
+        public void WriteProfileString(string s1, string s2)
+        {
+            if(profile.ContainsKey(s1))
+            {
+                profile.Remove(s1);
+                profile.Add(s1, s2);
+            }
+            else
+            {
+                profile.Add(s1, s2);
+            }
+        }
+        
+        /**
+         ** ANY
+         */
+        public object GetProfileObject(object s1)
+        {
+            if(profile.ContainsKey(s1))
+            {
+                return profile[s1];
+            }
+            return null;
+        }
+
+        public object GetProfileObject(object s1, object s2)
+        {
+            if(profile.ContainsKey(s1))
+            {
+                return profile[s1];
+            }
+            profile.Add(s1, s2);
+            return s2;
+        }
+        
+        public void WriteProfileObject(object s1, object s2)
+        {
+            if(profile.ContainsKey(s1))
+            {
+                profile.Remove(s1);
+                profile.Add(s1, s2);
+            }
+            else
+            {
+                profile.Add(s1, s2);
+            }
+        }
+        
+    }
+}
