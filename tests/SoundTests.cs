@@ -146,3 +146,52 @@ public class SoundTests
         }
     }
 }
+
+public class DecodedFileTests
+{
+    [Theory]
+    [InlineData("tone.mp3", 2, 44100u, 3400000UL)]
+    [InlineData("tone.wma", 1, 22050u, 3240000UL)]
+    public void FileReadDecodesMp3AndWma(string name, int channels, uint rate, ulong duration)
+    {
+        string path = Path.Combine(Path.GetDirectoryName(typeof(DecodedFileTests).Assembly.Location), "data", name);
+        FileRead reader = new FileRead();
+        uint bytesPerSec, samplesPerSec, maxBuffer;
+        ushort fileChannels, bits;
+        reader.Open(path, out bytesPerSec, out fileChannels, out samplesPerSec, out bits, out maxBuffer);
+        try
+        {
+            Assert.Equal(new uint[] { (uint)channels, rate, 16, rate * (uint)channels * 2 },
+                         new uint[] { fileChannels, samplesPerSec, bits, bytesPerSec });
+            Assert.InRange(reader.GetFileDuration(), duration - 200000, duration + 200000);
+
+            MemoryStream pcm = new MemoryStream();
+            byte[] buffer = new byte[maxBuffer];
+            long pos = 0;
+            int size;
+            do
+            {
+                size = buffer.Length;
+                reader.Read(ref buffer, ref size, ref pos);
+                pcm.Write(buffer, 0, size);
+            } while (size > 0);
+            Assert.Equal(pcm.Length, pos);
+            Assert.InRange(pcm.Length * 10000000.0 / bytesPerSec, duration * 0.8, duration * 1.2);
+
+            // a position behind the last read restarts the decoding, one ahead skips
+            foreach (long start in new long[] { 1000, 9000 })
+            {
+                pos = start;
+                size = 2000;
+                reader.Read(ref buffer, ref size, ref pos);
+                Assert.Equal(2000, size);
+                Assert.Equal(start + 2000, pos);
+                Assert.Equal(pcm.ToArray().Skip((int)start).Take(2000), buffer.Take(2000));
+            }
+        }
+        finally
+        {
+            reader.Close();
+        }
+    }
+}
