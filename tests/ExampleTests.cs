@@ -13,18 +13,11 @@ public class ExampleTests
         ushort channels, bits;
         reader.Open(path, out bytesPerSec, out channels, out rate, out bits, out maxBuffer);
         Assert.Equal(new uint[] { 2, 44100, 16 }, new uint[] { channels, rate, bits });
-        byte[] buffer = new byte[maxBuffer];
-        double sum = 0;
-        long pos = 0;
-        int size;
-        do
-        {
-            size = buffer.Length;
-            reader.Read(ref buffer, ref size, ref pos);
-            for (int i = 0; i + 1 < size; i += 2) sum += Math.Pow(BitConverter.ToInt16(buffer, i), 2);
-        } while (size > 0);
+        byte[] pcm = SoundTests.ReadToEnd(reader, maxBuffer);
         reader.Close();
-        return Math.Sqrt(sum / pos);
+        double sum = 0;
+        for (int i = 0; i + 1 < pcm.Length; i += 2) sum += Math.Pow(BitConverter.ToInt16(pcm, i), 2);
+        return Math.Sqrt(sum / pcm.Length);
     }
 
     [Fact]

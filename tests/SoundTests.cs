@@ -22,6 +22,23 @@ public class SoundTests
         return pcm;
     }
 
+    // reads the open file from its start to its end in reads of maxBuffer bytes
+    internal static byte[] ReadToEnd(FileRead reader, uint maxBuffer)
+    {
+        MemoryStream pcm = new MemoryStream();
+        byte[] buffer = new byte[maxBuffer];
+        long pos = 0;
+        int size;
+        do
+        {
+            size = buffer.Length;
+            reader.Read(ref buffer, ref size, ref pos);
+            pcm.Write(buffer, 0, size);
+        } while (size > 0);
+        Assert.Equal(pcm.Length, pos);
+        return pcm.ToArray();
+    }
+
     static short Sample(byte[] pcm, int frame, int channel)
     {
         return BitConverter.ToInt16(pcm, frame * 4 + channel * 2);
@@ -165,28 +182,19 @@ public class DecodedFileTests
                          new uint[] { fileChannels, samplesPerSec, bits, bytesPerSec });
             Assert.InRange(reader.GetFileDuration(), duration - 200000, duration + 200000);
 
-            MemoryStream pcm = new MemoryStream();
-            byte[] buffer = new byte[maxBuffer];
-            long pos = 0;
-            int size;
-            do
-            {
-                size = buffer.Length;
-                reader.Read(ref buffer, ref size, ref pos);
-                pcm.Write(buffer, 0, size);
-            } while (size > 0);
-            Assert.Equal(pcm.Length, pos);
+            byte[] pcm = SoundTests.ReadToEnd(reader, maxBuffer);
             Assert.InRange(pcm.Length * 10000000.0 / bytesPerSec, duration * 0.8, duration * 1.2);
 
             // a position behind the last read restarts the decoding, one ahead skips
+            byte[] buffer = new byte[maxBuffer];
             foreach (long start in new long[] { 1000, 9000 })
             {
-                pos = start;
-                size = 2000;
+                long pos = start;
+                int size = 2000;
                 reader.Read(ref buffer, ref size, ref pos);
                 Assert.Equal(2000, size);
                 Assert.Equal(start + 2000, pos);
-                Assert.Equal(pcm.ToArray().Skip((int)start).Take(2000), buffer.Take(2000));
+                Assert.Equal(pcm.Skip((int)start).Take(2000), buffer.Take(2000));
             }
         }
         finally
