@@ -45,11 +45,12 @@ public class ProfileTests
     }
 
     // Profile's file layout: key and IV lengths, key, IV, then the DES-encrypted serialized table
-    static void WriteProfileOfUser(string path, string userName)
+    static void WriteProfileOfUser(string path, string userName, object other = null)
     {
         Hashtable table = new Hashtable();
         table.Add("UserName", userName);
         table.Add("lowpass", "800");
+        if (other != null) table.Add("other", other);
         MemoryStream plain = new MemoryStream();
         new BinaryFormatter().Serialize(plain, table);
 
@@ -140,6 +141,11 @@ public class ProfileTests
             Assert.Equal(800, profile.GetProfileInt("lowpass"));
 
             WriteProfileOfUser(BesideAssembly(name), Environment.UserName + "x");
+            profile.RestoreProfile();
+            Assert.Empty(profile.profile);
+
+            // a saved table holds strings and numbers: a file with an object of another type is not read
+            WriteProfileOfUser(BesideAssembly(name), Environment.UserName, new Version(1, 2));
             profile.RestoreProfile();
             Assert.Empty(profile.profile);
         }

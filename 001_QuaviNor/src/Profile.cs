@@ -277,6 +277,7 @@ namespace QuaviNor
                     profileStream = new MemoryStream(Binary);
 
                     formatter = new BinaryFormatter();
+                    formatter.Binder = new ProfileBinder();
 
                     profile = (Hashtable)formatter.Deserialize(profileStream);
                 }
@@ -381,6 +382,7 @@ namespace QuaviNor
                     profileStream = new MemoryStream(Binary);
 
                     formatter = new BinaryFormatter();
+                    formatter.Binder = new ProfileBinder();
 
                     profile = (Hashtable)formatter.Deserialize(profileStream);
                 }
@@ -506,6 +508,20 @@ namespace QuaviNor
 
                 fs.Write(saveBinary, 0, saveBinary.Length);
                 fs.Close();
+            }
+        }
+
+        // 保存したプロファイルは Hashtable と文字列・数値だけ
+        // それ以外の型はファイルから作らない
+        private class ProfileBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                if(typeName == typeof(Hashtable).FullName)
+                {
+                    return typeof(Hashtable);
+                }
+                throw new SerializationException(typeName);
             }
         }
 
