@@ -372,6 +372,10 @@ namespace QuaviNor
                     {
                         Decoder.Close();
                     }
+                    else
+                    {
+                        inputStream.Close();
+                    }
                 }
 
                 MemoryStream profileStream = null;
