@@ -31,20 +31,20 @@ namespace QuaviNor
         private byte[] b2;
         private byte[] b3;
 
-        public Profile(string s1, int i1, int i2)
+        public Profile(string productName, int mode, int profileNumber)
         {
-            ProductName = s1;
+            ProductName = productName;
 
             string appDataPath
                 = System.Environment.GetFolderPath(
                     Environment.SpecialFolder.ApplicationData);
 
-            DirectoryInfo disp = null;
-            String[] lstDBName = null;
-            Boolean blnFlag = false;
+            DirectoryInfo directory = null;
+            String[] tableNames = null;
+            Boolean tableExists = false;
             String strSQL = null;
 
-            switch(i1)
+            switch(mode)
             {
                 default:
                     break;
@@ -59,14 +59,14 @@ namespace QuaviNor
                 case 1:
                     // プロファイル保存先フォルダパス生成
                     MyAppDataPath = System.IO.Path.Combine(appDataPath, ProductName);
-                    disp = new DirectoryInfo(MyAppDataPath);
+                    directory = new DirectoryInfo(MyAppDataPath);
 
                     // 保存先フォルダ存在確認
-                    if (!disp.Exists)
+                    if (!directory.Exists)
                     {
                         // 保存先フォルダが無い場合は新規作成
-                        disp.Create();
-                        disp.Refresh();
+                        directory.Create();
+                        directory.Refresh();
                     }
 
                     // プロファイルファイル名生成
@@ -78,14 +78,14 @@ namespace QuaviNor
 
                     // プロファイル保存先フォルダパス生成
                     MyAppDataPath = System.IO.Path.Combine(appDataPath, "QuaviNor");
-                    disp = new DirectoryInfo(MyAppDataPath);
+                    directory = new DirectoryInfo(MyAppDataPath);
 
                     // 保存先フォルダ存在確認
-                    if (!disp.Exists)
+                    if (!directory.Exists)
                     {
                         // 保存先フォルダが無い場合は新規作成
-                        disp.Create();
-                        disp.Refresh();
+                        directory.Create();
+                        directory.Refresh();
                     }
 
                     this.database = new Database();
@@ -98,15 +98,15 @@ namespace QuaviNor
 
                     this.database.UseDB(dbName);
 
-                    lstDBName = this.database.ListTable();
-                    blnFlag = false;
-                    foreach (String workLoop in lstDBName) {
-                        if (workLoop.Equals("PROFILES")) {
-                            blnFlag = true;
+                    tableNames = this.database.ListTable();
+                    tableExists = false;
+                    foreach (String tableName in tableNames) {
+                        if (tableName.Equals("PROFILES")) {
+                            tableExists = true;
                             break;
                         }
                     }
-                    if (!blnFlag) {
+                    if (!tableExists) {
                         strSQL = @"CREATE TABLE [PROFILES]("
                                + @"[folder] TEXT NULL,"
                                + @"[name] TEXT NULL,"
@@ -124,7 +124,7 @@ namespace QuaviNor
 
                     this.database.UseTable("PROFILES");
 
-                    profilename = string.Format(@"profile{0}", i2);
+                    profilename = string.Format(@"profile{0}", profileNumber);
                     break;
                 case 3:
                     this.useDatabase = true;
@@ -133,14 +133,14 @@ namespace QuaviNor
                     appDataPath = System.Environment.GetFolderPath(
                         Environment.SpecialFolder.CommonApplicationData);
                     MyAppDataPath = System.IO.Path.Combine(appDataPath, "QuaviNor");
-                    disp = new DirectoryInfo(MyAppDataPath);
+                    directory = new DirectoryInfo(MyAppDataPath);
 
                     // 保存先フォルダ存在確認
-                    if (!disp.Exists)
+                    if (!directory.Exists)
                     {
                         // 保存先フォルダが無い場合は新規作成
-                        disp.Create();
-                        disp.Refresh();
+                        directory.Create();
+                        directory.Refresh();
                     }
 
                     this.database = new Database();
@@ -152,16 +152,16 @@ namespace QuaviNor
                     }
                     this.database.UseDB(dbName);
 
-                    lstDBName = this.database.ListTable();
-                    blnFlag = false;
-                    foreach (String workLoop in lstDBName) {
-                        if (workLoop.Equals("PROFILES"))
+                    tableNames = this.database.ListTable();
+                    tableExists = false;
+                    foreach (String tableName in tableNames) {
+                        if (tableName.Equals("PROFILES"))
                         {
-                            blnFlag = true;
+                            tableExists = true;
                             break;
                         }
                     }
-                    if (!blnFlag) {
+                    if (!tableExists) {
                         strSQL = @"CREATE TABLE [PROFILES]("
                                + @"[folder] TEXT NULL,"
                                + @"[name] TEXT NULL,"
@@ -183,7 +183,7 @@ namespace QuaviNor
                         = String.Format(@"profile{0}{1}{2}",
                                     System.Environment.UserName,
                                     System.Environment.MachineName,
-                                    i2);
+                                    profileNumber);
                     break;
             }
         }
