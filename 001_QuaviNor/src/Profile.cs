@@ -29,7 +29,6 @@ namespace QuaviNor
         private string dbName;
         private byte[] b1;
         private byte[] b2;
-        private byte[] b3;
 
         public Profile(string productName, int mode, int profileNumber)
         {
