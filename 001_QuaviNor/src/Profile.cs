@@ -448,7 +448,7 @@ namespace QuaviNor
                 encrypto = DES.CreateEncryptor(b1, b2);
             }
 
-            string tempName = dbName + String.Format("_temp");
+            string tempName = dbName + "_temp";
             
             Stream outputStream
                 = new FileStream(
@@ -486,21 +486,8 @@ namespace QuaviNor
 
             if(this.useDatabase)
             {
-                string s1 = string.Empty;
-                string s2 = this.profilename;
-                string s3 = string.Empty;
-                string s4 = string.Empty;
-
-                Guid g1 = Guid.Empty;
-                Guid g2 = Guid.Empty;
-                Guid g3 = Guid.Empty;
-
-                g1 = Guid.Empty;
-                g2 = Guid.NewGuid();
-                g3 = Guid.Empty;
-
-                this.database.deleteRecord(s2);
-                this.database.insertRecord(s1, s2, s3, s4, saveBinary, saveBinary.Length, g1, g2, g3);
+                this.database.deleteRecord(this.profilename);
+                this.database.insertRecord(string.Empty, this.profilename, string.Empty, string.Empty, saveBinary, saveBinary.Length, Guid.Empty, Guid.NewGuid(), Guid.Empty);
             }
             else
             {
