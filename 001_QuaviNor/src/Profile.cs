@@ -291,14 +291,14 @@ namespace QuaviNor
 
                 string keyName = "UserName";
                 string userName = Environment.UserName;
-                string defaultValue = String.Empty;
+                string storedUserName = String.Empty;
                 try
                 {
-                    defaultValue = GetProfileString(keyName);
+                    storedUserName = GetProfileString(keyName);
                 }
                 catch {}
                 
-                if(userName != defaultValue)
+                if(userName != storedUserName)
                 {
                     profile = new Hashtable();
                     return;
@@ -400,14 +400,14 @@ namespace QuaviNor
 
                 string keyName = "UserName";
                 string userName = Environment.UserName;
-                string defaultValue = String.Empty;
+                string storedUserName = String.Empty;
                 try
                 {
-                    defaultValue = GetProfileString(keyName);
+                    storedUserName = GetProfileString(keyName);
                 }
                 catch {}
                 
-                if(userName != defaultValue)
+                if(userName != storedUserName)
                 {
                     profile = new Hashtable();
                     return;
