@@ -27,7 +27,7 @@ namespace QuaviNor
             else
             {
                 WAVEFORMATEX lpwf;
-                // Any extension other than .wav, including upper-case .WAV after ToLower, goes to
+                // Any extension other than .wav, in either letter case, goes to
                 // the WMA/MP3 path.
                 Win32.File.FileReadOpenWMAMP3File(filename, out lpwf, out MaxBufferSize);
 
